@@ -159,12 +159,12 @@ public sealed class Contexte
             message,
             miseAJour ? "Installer cette version" : "Installer",
             "Plus tard",
-            MotifNocif: false,
-            Nouveautes: string.IsNullOrWhiteSpace(version.Notes) ? null : version.Notes,
+            Danger: false,
+            Encadre: string.IsNullOrWhiteSpace(version.Notes) ? null : version.Notes,
             // Ce titre reste affiché pendant le téléchargement : on n'a donc pas
             // le droit de gronder l'utilisateur d'avoir une version ancienne ou
             // un jeu bloqué, ça empirerait le délai. Une annonce neutre suffit.
-            Surtitre: "NOUVEAUTÉS"));
+            TitreEncadre: "NOUVEAUTÉS"));
     }
 
     /// <summary>

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
+using Avalonia.Platform.Storage;
 using Launcher.Abouti.Controles;
 using Launcher.Modeles;
 using Launcher.Services;

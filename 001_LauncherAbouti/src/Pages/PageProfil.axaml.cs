@@ -5,7 +5,6 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Launcher.Modeles;
 using Launcher.Services;
-using Launcher.Shell;
 
 namespace Launcher.Abouti.Pages;
 
