@@ -44,7 +44,7 @@ public static class Serveur
         app.MapPost("/auth/v1/token", (HttpRequest r, string grant_type, JsonObject corps) =>
             bd.Pour(r, _ => grant_type == "refresh_token" ? bd.Rafraichir(corps) : bd.Connecter(corps)));
 
-        app.MapGet("/rest/v1/{table}", (HttpRequest r, string table) => bd.Pour(r, id => bd.Lire(table, r.Query)));
+        app.MapGet("/rest/v1/{table}", (HttpRequest r, string table) => bd.Pour(r, _ => bd.Lire(table, r.Query)));
         app.MapPatch("/rest/v1/{table}", (HttpRequest r, string table, JsonObject corps) =>
             bd.Pour(r, id => bd.Modifier(table, r, corps, id!.Value), connexionRequise: true));
         app.MapPost("/rest/v1/{table}", (HttpRequest r, string table, JsonObject corps) =>
@@ -355,8 +355,7 @@ public sealed class Base
                 var sujet = (string?)noeud["topic"] ?? "";
                 var evenement = (string?)noeud["event"];
                 if (evenement == "phx_join") abonne.Sujets[sujet] = true;
-                if (evenement == "phx_leave") abonne.Sujets.TryRemove(sujet, out _);
-                if (evenement is "phx_join" or "phx_leave" or "heartbeat")
+                if (evenement is "phx_join" or "heartbeat")
                     await EnvoyerAsync(abonne, new JsonObject
                     {
                         ["topic"] = sujet,
