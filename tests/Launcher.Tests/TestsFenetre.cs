@@ -145,7 +145,7 @@ public class TestsFenetre
         Assert.Equal("Partie terminée : 4 242 points. Score enregistré.", messages[0].Replace('\u202f', ' ').Replace('\u00a0', ' '));
 
         Environment.SetEnvironmentVariable("COMETE_SCORE", "abandon");
-        await ctx.Essayer(async () => Assert.Null(await ctx.Jeu.LancerAsync()));
+        Assert.Null(await ctx.Jeu.LancerAsync());
         Environment.SetEnvironmentVariable("COMETE_SCORE", null);
 
         var moi = (await ctx.Scores.ClassementAsync(100)).Single(l => l.Pseudo == "Testeur");
