@@ -266,10 +266,10 @@ public sealed class Base
         if (requete["order"].ToString() is { Length: > 0 } ordre)
         {
             IOrderedEnumerable<JsonObject>? trie = null;
+            var comparateur = Comparer<JsonNode?>.Create(Comparer);
             foreach (var cle in ordre.Split(','))
             {
                 var (colonne, sens) = (cle.Split('.')[0], cle.EndsWith(".desc"));
-                var comparateur = Comparer<JsonNode?>.Create(Comparer);
                 trie = trie is null
                     ? sens ? lignes.OrderByDescending(l => l[colonne], comparateur) : lignes.OrderBy(l => l[colonne], comparateur)
                     : sens ? trie.ThenByDescending(l => l[colonne], comparateur) : trie.ThenBy(l => l[colonne], comparateur);

@@ -73,10 +73,10 @@ public sealed class Banc : IAsyncDisposable
     public Configuration Config => new() { SupabaseUrl = Url, CleAnon = CleAnon, DossierJeu = DossierJeu };
 
     /// <summary>Un Contexte au nom d'un pilote tout juste inscrit, son profil chargé.</summary>
-    public async Task<Contexte> PiloteAsync(string pseudo = "Testeur", string email = "pilote@comete.fr")
+    public async Task<Contexte> PiloteAsync()
     {
         var ctx = new Contexte(Config);
-        await ctx.Auth.InscrireAsync(email, "motdepasse", pseudo);
+        await ctx.Auth.InscrireAsync("pilote@comete.fr", "motdepasse", "Testeur");
         ctx.Profil = await ctx.Profils.MonProfilAsync();
         return ctx;
     }
