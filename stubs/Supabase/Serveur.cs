@@ -40,9 +40,10 @@ public static class Serveur
                 await suite(http);
         });
 
-        app.MapPost("/auth/v1/signup", (HttpRequest r, JsonObject corps) => bd.Pour(r, _ => bd.Inscrire(corps)));
-        app.MapPost("/auth/v1/token", (HttpRequest r, string grant_type, JsonObject corps) =>
-            bd.Pour(r, _ => grant_type == "refresh_token" ? bd.Rafraichir(corps) : bd.Connecter(corps)));
+        // Comme Supabase Auth, signup et token ne lisent pas le Bearer : la clé anon et le corps suffisent.
+        app.MapPost("/auth/v1/signup", (JsonObject corps) => bd.Pour(null, _ => bd.Inscrire(corps)));
+        app.MapPost("/auth/v1/token", (string grant_type, JsonObject corps) =>
+            bd.Pour(null, _ => grant_type == "refresh_token" ? bd.Rafraichir(corps) : bd.Connecter(corps)));
 
         app.MapGet("/rest/v1/{table}", (HttpRequest r, string table) => bd.Pour(r, _ => bd.Lire(table, r.Query)));
         app.MapPatch("/rest/v1/{table}", (HttpRequest r, string table, JsonObject corps) =>
@@ -137,12 +138,12 @@ public sealed class Base
         n is null ? "null" : n.GetValueKind() == JsonValueKind.String ? n.GetValue<string>() : n.ToJsonString();
 
     /// <summary>
-    /// Reconnaît l'utilisateur au jeton du Bearer (la clé anon : personne), puis sert la requête
-    /// sous le verrou des données.
+    /// Reconnaît l'utilisateur au jeton du Bearer (la clé anon, ou sans requête : personne), puis
+    /// sert la requête sous le verrou des données.
     /// </summary>
-    public IResult Pour(HttpRequest requete, Func<Guid?, IResult> suite, bool connexionRequise = false)
+    public IResult Pour(HttpRequest? requete, Func<Guid?, IResult> suite, bool connexionRequise = false)
     {
-        var entete = requete.Headers.Authorization.ToString();
+        var entete = requete?.Headers.Authorization.ToString() ?? "";
         var jeton = entete.StartsWith("Bearer ") ? entete[7..] : "";
         Guid? id = null;
         if (jeton != "" && jeton != CleAnon)

@@ -36,11 +36,12 @@ public class TestsCoeur
     [Fact]
     public async Task Essayer_RenouvelleUneSessionExpireeEtLaRetient()
     {
-        // Un jeton de 20 s est déjà « expiré » pour le launcher, qui garde 30 s de marge.
-        await using var banc = await Banc.DemarrerAsync(null, "--DureeJeton", "20");
+        // Un jeton de 2 s, attendu au-delà : expiré au serveur aussi, pas seulement par la marge de 30 s du launcher.
+        await using var banc = await Banc.DemarrerAsync(null, "--DureeJeton", "2");
         var ctx = await banc.PiloteAsync();
         ctx.Auth.SeSouvenir();
         var ancien = ctx.Auth.Session!.RefreshToken;
+        await Task.Delay(2500, TestContext.Current.CancellationToken);
 
         Assert.True(await ctx.Essayer(async () => await ctx.Profils.MonProfilAsync()));
 
