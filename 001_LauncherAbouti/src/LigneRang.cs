@@ -14,7 +14,7 @@ public sealed record LigneRang(int Rang, string Pseudo, int Score, int Parties, 
     /// <summary>
     /// Rank is the 1-based position in the sequence passed to Depuis; nothing here sorts.
     /// </summary>
-    public string RangTexte    => Rang.ToString();
+    public string RangTexte    => Format.Rang(Rang);
     public string ScoreTexte   => Format.Nombre(Score);
     /// <summary>
     /// Pluriel adds « s » only above 1, so zero reads « 0 partie ».

@@ -80,7 +80,9 @@ public sealed class ClientSupabase
         // The body is left unread for streaming. On success the caller owns the response and must
         // dispose it.
         var reponse = await _http.SendAsync(requete, HttpCompletionOption.ResponseHeadersRead, annulation);
-        await VerifierAsync(reponse, annulation);
+        try { await VerifierAsync(reponse, annulation); }
+        // On failure nobody else holds the response: it is released here with its connection.
+        catch { reponse.Dispose(); throw; }
         return reponse;
     }
 
@@ -97,7 +99,8 @@ public sealed class ClientSupabase
             // as the message.
             foreach (var champ in new[] { "msg", "message", "error_description", "error" })
             {
-                if (doc.RootElement.TryGetProperty(champ, out var valeur) &&
+                if (doc.RootElement.ValueKind == JsonValueKind.Object &&
+                    doc.RootElement.TryGetProperty(champ, out var valeur) &&
                     valeur.ValueKind == JsonValueKind.String)
                 {
                     message = valeur.GetString()!;

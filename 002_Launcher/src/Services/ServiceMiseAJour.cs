@@ -117,12 +117,16 @@ public sealed class ServiceMiseAJour
         // looks installed.
         await File.WriteAllTextAsync(Path.Combine(temporaire, FichierVersion), version.Numero);
 
-        // Between this delete and the move, no game is installed and InstallationComplete returns
-        // false.
-        if (Directory.Exists(_dossierJeu)) Directory.Delete(_dossierJeu, recursive: true);
+        // The old folder is moved aside before it is deleted: a locked file makes the move fail as
+        // a whole and leaves the installed game untouched. Between the two moves, no game is
+        // installed and InstallationComplete returns false.
+        var ancien = _dossierJeu + ".ancien";
+        if (Directory.Exists(ancien)) Directory.Delete(ancien, recursive: true);
+        if (Directory.Exists(_dossierJeu)) Directory.Move(_dossierJeu, ancien);
         Directory.Move(temporaire, _dossierJeu);
         // The archive is removed only once the new folder is in place.
         File.Delete(archive);
+        if (Directory.Exists(ancien)) Directory.Delete(ancien, recursive: true);
     }
 
     /// <summary>Le jeu est-il prêt à l'emploi ?</summary>

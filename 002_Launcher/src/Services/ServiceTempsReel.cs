@@ -89,7 +89,9 @@ public sealed class ServiceTempsReel : IAsyncDisposable
                 // arrives.
                 if (recu.EndOfMessage)
                 {
-                    Traiter(message.ToString());
+                    // Un message illisible est ignoré : l'écoute continue.
+                    try { Traiter(message.ToString()); }
+                    catch (Exception ex) when (ex is JsonException or InvalidOperationException) { }
                     message.Clear();
                 }
             }
