@@ -46,7 +46,7 @@ public sealed class Contexte
         Config = config;
         // Client is built first because every service below except Jeu takes it, and Profils also
         // needs Auth.
-        Client = new ClientSupabase(config, null);
+        Client = new ClientSupabase(config);
         Auth = new ServiceAuth(Client);
         Profils = new ServiceProfil(Client, Auth);
         Actualites = new ServiceActualites(Client);

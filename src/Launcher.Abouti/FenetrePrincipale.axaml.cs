@@ -225,7 +225,7 @@ public partial class FenetrePrincipale : Window
         {
             _tempsReel = new ServiceTempsReel(_ctx.Config, null, "annonces");
             _tempsReel.AnnonceRecue += message =>
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => AfficherAnnonce(message));
+                Dispatcher.UIThread.Post(() => AfficherAnnonce(message));
             await _tempsReel.DemarrerAsync();
         }
         catch (Exception ex) when (ex is WebSocketException or HttpRequestException or OperationCanceledException)

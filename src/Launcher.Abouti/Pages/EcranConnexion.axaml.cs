@@ -20,8 +20,8 @@ public partial class EcranConnexion : UserControl
     // Appelé quand un pilote se connecte ou crée son compte.
     public event Func<Task>? Connecte;
 
-    //! Sans paramètre, l'écran utilise un contexte d'aperçu — il reste
-    //! affichable dans l'outil de prévisualisation.
+    // Sans paramètre, l'écran utilise un contexte d'aperçu — il reste
+    // affichable dans l'outil de prévisualisation.
     public EcranConnexion() : this(Contexte.PourApercu()) { }
 
     public EcranConnexion(Contexte ctx)

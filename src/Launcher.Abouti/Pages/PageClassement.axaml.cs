@@ -20,7 +20,7 @@ namespace Launcher.Abouti.Pages
         public PageClassement(Contexte ctx)
         {
             _ctx = ctx;
-            InitializeComponent(true);
+            InitializeComponent();
         }
 
         public string Titre => "Records";
