@@ -216,7 +216,7 @@ public sealed class Contexte
     /// Charge une image depuis son URL. Absente ou injoignable, renvoie rien :
     /// un visuel manquant ne doit pas faire échouer l'affichage.
     /// </summary>
-    public static async Task<Bitmap?> ChargerImageAsync(string url)
+    public static async Task<Bitmap?> ChargerImageAsync(string? url)
     {
         if (string.IsNullOrWhiteSpace(url)) return null;
         try

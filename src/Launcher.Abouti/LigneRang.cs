@@ -8,7 +8,7 @@ namespace Launcher.Abouti;
 public sealed record LigneRang(int Rang, string Pseudo, int Score, int Parties, bool EstMoi)
 {
     // Depuis une ligne du serveur. Le serveur ne sait pas qui regarde : c'est la vue qui le dit.
-    public static List<LigneRang> Depuis(IEnumerable<LigneClassement> lignes, string monPseudo) =>
+    public static List<LigneRang> Depuis(IEnumerable<LigneClassement> lignes, string? monPseudo) =>
         lignes.Select((l, i) => new LigneRang(i + 1, l.Pseudo, l.MeilleurScore, l.Parties, l.Pseudo == monPseudo)).ToList();
 
     /// <summary>

@@ -36,7 +36,7 @@ public static class Palette
         // Opacity is clamped, then rounded to the nearest fortieth, so at most 41 brushes exist
         // per colour. For example, 0.51 gives step 20 and is drawn at 0.5.
         int cran = (int)System.Math.Round(System.Math.Clamp(opacite, 0, 1) * 40);
-        if (!Pinceaux.TryGetValue((couleur, cran), out IBrush brosse))
+        if (!Pinceaux.TryGetValue((couleur, cran), out IBrush? brosse))
         {
             brosse = new ImmutableSolidColorBrush(couleur, cran / 40.0);
             Pinceaux[(couleur, cran)] = brosse;
@@ -48,7 +48,7 @@ public static class Palette
     public static IBrush Halo(Color couleur, double opacite)
     {
         int cran = (int)System.Math.Round(System.Math.Clamp(opacite, 0, 1) * 40);
-        if (!Halos.TryGetValue((couleur, cran), out IBrush brosse))
+        if (!Halos.TryGetValue((couleur, cran), out IBrush? brosse))
         {
             double o = cran / 40.0;
             // Alpha is the rounded step times the stop's factor, and the colour's own alpha is

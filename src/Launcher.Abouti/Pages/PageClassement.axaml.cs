@@ -42,7 +42,7 @@ namespace Launcher.Abouti.Pages
 
             // If the player has no row among the loaded lines, rank and best score show a dash and
             // games played shows zero.
-            LigneRang moi = lignes.FirstOrDefault(l => l.EstMoi);
+            LigneRang? moi = lignes.FirstOrDefault(l => l.EstMoi);
             TexteRang.Text = moi == null ? "—" : Format.Rang(moi.Rang);
             TexteMeilleur.Text = moi?.ScoreTexte ?? "—";
             TexteParties.Text = moi == null ? "0" : Format.Nombre(moi.Parties);
